@@ -1,0 +1,54 @@
+using System;
+using Xunit;
+
+namespace IMPression.Tests
+{
+    public class EquationParserTests
+    {
+        private static double Evaluate(string equation)
+        {
+            return new EquationParser { Equation = equation }.Value;
+        }
+
+        [Theory]
+        [InlineData("1+2*3", 7)]
+        [InlineData("2^3^2", 512)]
+        [InlineData("(1+2)*3", 9)]
+        [InlineData("[1+2]*3", 9)]
+        [InlineData("8/4/2 - 1", 0)]
+        [InlineData("-sin(pi/2)", -1)]
+        [InlineData("2*-3", -6)]
+        [InlineData("e", Math.E)]
+        [InlineData("c", 299792458)]
+        [InlineData("log(8;2)", 3)]
+        [InlineData("betareg(2;3;0.4)", 0.5248)]
+        [InlineData("max(1;7;3)", 7)]
+        [InlineData("SIN(0)", 0)]
+        public void EvaluatesExpressions(string equation, double expected)
+        {
+            Assert.Equal(expected, Evaluate(equation), 10);
+        }
+
+        [Fact]
+        public void EvaluatesCallWithoutArguments()
+        {
+            double value = Evaluate("rand()");
+            Assert.InRange(value, 0, 1);
+            Assert.NotEqual(1, value);
+        }
+
+        [Theory]
+        [InlineData("2+", 2)]
+        [InlineData("foo(1)", 0)]
+        [InlineData("(1+2", 0)]
+        [InlineData("sin 2", 0)]
+        [InlineData("1 2", 2)]
+        [InlineData("1+2)", 3)]
+        [InlineData("(1+[2)]", 0)]
+        public void RejectsMalformedExpressions(string equation, int index)
+        {
+            ParseException e = Assert.Throws<ParseException>(() => Evaluate(equation));
+            Assert.Equal(index, e.Index);
+        }
+    }
+}
