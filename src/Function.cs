@@ -126,7 +126,7 @@ namespace IMPression
     /// Defined for a &gt;= 1. Below 1, Math.Sqrt of a negative value gives NaN.
     /// </summary>
     public static double Arccosh(double a) { return Function.Ln(a + Math.Sqrt(a + 1) * Math.Sqrt(a - 1)); }
-    public static double Arctanh(double a) { return Function.Ln(1 / a + Math.Sqrt(1 / a + 1) * Math.Sqrt(1 / a - 1)); }
+    public static double Arctanh(double a) { return .5 * Ln((1 + a) / (1 - a)); }
 
     /// <summary>
     /// Defined for |a| &gt; 1. For |a| &lt; 1 the logarithm's argument is negative.
@@ -1959,7 +1959,7 @@ namespace IMPression
 
       // Only shown to users. Dispatch never reads it, so a new function must be added to a table
       // and listed here separately.
-      FunctionsList = new[] { "pi", "e", "phi", "eulergamma", "catalan", "c","abs(a)", "fact(a)", "fact2(a)", "sin(a)", "arcsin(a)", "sinh(a)", "arcsinh(a)", "csc(a)", "arccsc(a)", "csch(a)", "arccsch(a)", "sinc(a)", "cos(a)", "arccos(a)", "cosh(a)", "arccosh(a)", "sec(a)", "arcsec(a)", "sech(a)", "arcsech(a)", "tan(a)", "arctan(a)", "arctan2(y; x)", "tanh(a)", "arctanh(a)", "cot(a)", "arccot(a)", "coth(a)", "arccoth(a)", "sqrt(a)", "curt(a)", "root(a; n)", "log(a, base)", "log10(a)", "ln(a)", "exp(a)", "ceil(a)", "floor(a)", "fibo(a)", "int(a)", "max(a; b; c; ...)", "min(a; b; c; ...)", "gcd(a; b; c; ...)", "lcm(a; b; c; ...)","polynomial(z; a; b; c; ...)", "betaln(z; w)", "beta(z; w)", "betainc(a; b; x)", "betareg(a; b; x)", "harmonic(a)", "genharmonic(a; b)", "gamma(a)", "gammaln(a)", "gammaupreg(a; b)", "gammaupinc(a; b)", "gammalowinc(a; b)", "gammalowreg(a; b)", "gammalowreginv(a; b)", "digamma(a)", "digammainv(a)", "loggamma(a)", "erf(x)", "erfc(x)", "erfinv(z)", "erfimpl(z; inv)", "erfimplinv(p; q; s)","rand()", "rand(a; b)", "randn(a; b)", "rnd(a; b)" , "eq(a; b)"};
+      FunctionsList = new[] { "pi", "e", "phi", "eulergamma", "catalan", "c","abs(a)", "fact(a)", "fact2(a)", "sin(a)", "arcsin(a)", "sinh(a)", "arcsinh(a)", "csc(a)", "arccsc(a)", "csch(a)", "arccsch(a)", "sinc(a)", "cos(a)", "arccos(a)", "cosh(a)", "arccosh(a)", "sec(a)", "arcsec(a)", "sech(a)", "arcsech(a)", "tan(a)", "arctan(a)", "arctan2(y; x)", "tanh(a)", "arctanh(a)", "cot(a)", "arccot(a)", "coth(a)", "arccoth(a)", "sqrt(a)", "curt(a)", "root(a; n)", "log(a; base)", "log10(a)", "ln(a)", "exp(a)", "ceil(a)", "floor(a)", "fibo(a)", "int(a)", "max(a; b; c; ...)", "min(a; b; c; ...)", "gcd(a; b; c; ...)", "lcm(a; b; c; ...)","polynomial(z; a; b; c; ...)", "betaln(z; w)", "beta(z; w)", "betainc(a; b; x)", "betareg(a; b; x)", "harmonic(a)", "genharmonic(a; b)", "gamma(a)", "gammaln(a)", "gammaupreg(a; b)", "gammaupinc(a; b)", "gammalowinc(a; b)", "gammalowreg(a; b)", "gammalowreginv(a; b)", "digamma(a)", "digammainv(a)", "loggamma(a)", "erf(x)", "erfc(x)", "erfinv(z)", "erfimpl(z; inv)", "erfimplinv(p; q; s)","rand()", "rand(a; b)", "randn(a; b)", "rnd(a; b)" , "eq(a; b)"};
     }
 
     private string m_func = string.Empty;
@@ -2017,6 +2017,8 @@ namespace IMPression
       // there were semi-colons, so things must be more interesting...
       char[] searchChars = new[] { '(', '[', ';' };
       int index = 0;
+      // Where the search resumes. Past a group, the same argument goes on.
+      int from = 0;
 
       // the string will be broken along ';' unless it was inside '()'
       List<string> terms = new List<string>();
@@ -2026,7 +2028,7 @@ namespace IMPression
       for (; index < allterms.Length; )
       {
         // get the index of some character we are interested in
-        int matchedAt = allterms.IndexOfAny(searchChars, index);
+        int matchedAt = allterms.IndexOfAny(searchChars, from);
 
         // no more characters?
         if (matchedAt < 0)
@@ -2050,6 +2052,7 @@ namespace IMPression
 
           // update the new start of parsing
           index = matchedAt + 1;
+          from = index;
         }
         else
         {
@@ -2058,17 +2061,8 @@ namespace IMPression
           // find the end of this group
           int closer = Term.FindMatchingEnd(allterms[matchedAt], allterms, matchedAt);
 
-          // grab the entire group
-          int length = closer - index + 1;
-          string sub = allterms.Substring(index, length).Trim();
-          if (sub.Length > 0)
-            terms.Add(sub);
-
           // move onto the next bit
-          index = closer + 1;
-          matchedAt = allterms.IndexOfAny(searchChars, index);
-          if (matchedAt > 0)
-            index = matchedAt + 1;
+          from = closer + 1;
         }
       }
       return terms.ToArray();

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Xunit;
 
 namespace IMPression.Tests
@@ -24,6 +25,9 @@ namespace IMPression.Tests
         [InlineData("betareg(2;3;0.4)", 0.5248)]
         [InlineData("max(1;7;3)", 7)]
         [InlineData("SIN(0)", 0)]
+        [InlineData("max(sin(0)+5;3)", 5)]
+        [InlineData("max(1;(2)+3)", 5)]
+        [InlineData("arctanh(0.5)", 0.5493061443340548)]
         public void EvaluatesExpressions(string equation, double expected)
         {
             Assert.Equal(expected, Evaluate(equation), 10);
@@ -35,6 +39,13 @@ namespace IMPression.Tests
             double value = Evaluate("rand()");
             Assert.InRange(value, 0, 1);
             Assert.NotEqual(1, value);
+        }
+
+        [Fact]
+        public void ListedLogarithmCallEvaluates()
+        {
+            string listed = Function.FunctionsList.Single(f => f.StartsWith("log("));
+            Assert.Equal(3, Evaluate(listed.Replace("base", "2").Replace("a", "8")), 10);
         }
 
         [Theory]
