@@ -1973,9 +1973,9 @@ namespace IMPression
 
       // skip past the name
       start += m_func.Length;
-      for (; src[start] == ' '; start++) ;
+      for (; start < src.Length && src[start] == ' '; start++) ;
 
-      if (src[start] != '(')
+      if (start == src.Length || src[start] != '(')
         throw new ParseException(src, m_startIndex, "La fonction doit commencer par '('");
 
       // skip the '('

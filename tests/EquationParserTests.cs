@@ -27,6 +27,7 @@ namespace IMPression.Tests
         [InlineData("SIN(0)", 0)]
         [InlineData("max(sin(0)+5;3)", 5)]
         [InlineData("max(1;(2)+3)", 5)]
+        [InlineData("max(sin(0)*cos(0);-1)", 0)]
         [InlineData("arctanh(0.5)", 0.5493061443340548)]
         public void EvaluatesExpressions(string equation, double expected)
         {
