@@ -388,7 +388,7 @@ namespace IMPression
       // comes within 2^-53 of 1, the last estimate is returned.
       for (int i = 1, j = 2; i <= 140; i++, j += 2)
       {
-        double num11 = (double)i * (b - (double)i) * x / ((num7 + (double)j) * (a + (double)j));
+        double num11 = i * (b - i) * x / ((num7 + j) * (a + j));
         num9 = 1.0 + num11 * num9;
         if (Math.Abs(num9) < num2)
         {
@@ -401,7 +401,7 @@ namespace IMPression
         }
         num9 = 1.0 / num9;
         num10 *= num9 * num8;
-        num11 = -(a + (double)i) * (num5 + (double)i) * x / ((a + (double)j) * (num6 + (double)j));
+        num11 = -(a + i) * (num5 + i) * x / ((a + j) * (num6 + j));
         num9 = 1.0 + num11 * num9;
         if (Math.Abs(num9) < num2)
         {
@@ -445,7 +445,7 @@ namespace IMPression
         double num = Function.GammaDk[0];
         for (int i = 1; i <= Function.GammaN; i++)
         {
-          num += Function.GammaDk[i] / ((double)i - z);
+          num += Function.GammaDk[i] / (i - z);
         }
         return 1.1447298858494002 - Math.Log(Math.Sin(Math.PI * z)) - Math.Log(num) - 0.6207822376352452 - (0.5 - z) * Math.Log((0.5 - z + Function.GammaR) / 2.718281828459045);
       }
@@ -454,7 +454,7 @@ namespace IMPression
         double num = Function.GammaDk[0];
         for (int i = 1; i <= Function.GammaN; i++)
         {
-          num += Function.GammaDk[i] / (z + (double)i - 1.0);
+          num += Function.GammaDk[i] / (z + i - 1.0);
         }
         return Math.Log(num) + 0.6207822376352452 + (z - 0.5) * Math.Log((z - 0.5 + Function.GammaR) / 2.718281828459045);
       }
@@ -642,7 +642,7 @@ namespace IMPression
       {
         return double.NaN;
       }
-      if (a < 0.0 || a == 0.0)
+      if (a <= 0.0)
       {
         throw new ArgumentOutOfRangeException("a");
       }
@@ -886,7 +886,7 @@ namespace IMPression
       double num = Math.Exp(p);
       for (double num2 = 1.0; num2 > 1E-15; num2 /= 2.0)
       {
-        num += num2 * (double)Math.Sign(p - Function.DiGamma(num));
+        num += num2 * Math.Sign(p - Function.DiGamma(num));
       }
       return num;
     }
@@ -955,12 +955,9 @@ namespace IMPression
       double num3;
       if (z < 0.0)
       {
-        double num1 = -z;
-        double num2_ = 1.0 - num1;
-        double num3_ = -1.0;
-        num = num1;
-        num2 = num2_;
-        num3 = num3_;
+        num = -z;
+        num2 = 1.0 - num;
+        num3 = -1.0;
       }
       else
       {
@@ -1630,7 +1627,7 @@ namespace IMPression
       double result = 0.0;
       for (int i = 0; i < n; i++)
       {
-        result += Math.Pow((double)(i + 1), -m);
+        result += Math.Pow(i + 1, -m);
       }
       return result;
     }
