@@ -447,7 +447,7 @@ namespace IMPression
         {
           num += Function.GammaDk[i] / (i - z);
         }
-        return 1.1447298858494002 - Math.Log(Math.Sin(Math.PI * z)) - Math.Log(num) - 0.6207822376352452 - (0.5 - z) * Math.Log((0.5 - z + Function.GammaR) / 2.718281828459045);
+        return 1.1447298858494002 - Math.Log(Math.Sin(Math.PI * z)) - Math.Log(num) - 0.6207822376352452 - (0.5 - z) * Math.Log((0.5 - z + Function.GammaR) / Math.E);
       }
       else
       {
@@ -456,7 +456,7 @@ namespace IMPression
         {
           num += Function.GammaDk[i] / (z + i - 1.0);
         }
-        return Math.Log(num) + 0.6207822376352452 + (z - 0.5) * Math.Log((z - 0.5 + Function.GammaR) / 2.718281828459045);
+        return Math.Log(num) + 0.6207822376352452 + (z - 0.5) * Math.Log((z - 0.5 + Function.GammaR) / Math.E);
       }
     }
 
@@ -837,13 +837,12 @@ namespace IMPression
       // Reflection: psi(x) = psi(1-x) - pi*cot(pi x), written with tan(-pi x).
       if (x < 0.0)
       {
-        return Function.DiGamma(1.0 - x) + 3.141592653589793 / Math.Tan(-3.141592653589793 * x);
+        return Function.DiGamma(1.0 - x) + Math.PI / Math.Tan(-Math.PI * x);
       }
-      // Near zero psi(x) ~ -gamma - 1/x + (pi^2/6)x. 0.5772... is the Euler-Mascheroni constant
-      // and 1.6449... is pi^2/6.
+      // Near zero psi(x) ~ -gamma - 1/x + (pi^2/6)x, where 1.6449... is pi^2/6.
       if (x <= 1E-06)
       {
-        return -0.5772156649015329 - 1.0 / x + 1.6449340668482264 * x;
+        return -Constant.EulerGamma - 1.0 / x + 1.6449340668482264 * x;
       }
       double num = 0.0;
       // Uses psi(x) = psi(x+1) - 1/x to raise x to at least 12, where the asymptotic series is
@@ -1642,9 +1641,9 @@ namespace IMPression
         string msg = string.Format("Argument invalide {0}. L'argument doit être positif.", x);
         throw new ParseException(x.ToString(), 0, msg);
       }
-      // Near zero, Gamma(x) ~ 1/(x(1 + gamma x)), with 0.5772... as the Euler-Mascheroni constant.
+      // Near zero, Gamma(x) ~ 1/(x(1 + gamma x)), with gamma the Euler-Mascheroni constant.
       if (x < 0.001)
-        return 1 / (x * (1 + 0.5772156649015329 * x));
+        return 1 / (x * (1 + Constant.EulerGamma * x));
 
       if (x < 12)
       {
