@@ -346,90 +346,90 @@ namespace IMPression
       {
         throw new ParseException(x.ToString(), 0, "x doit être entre 0 et 1.");
       }
-      double num;
+      double prefactor;
       // At x = 0 or 1 the prefactor x^a(1-x)^b/B(a,b) is zero. The result is then 0 for x = 0 and
       // 1 for x = 1, because x = 1 takes the swapped branch.
       if (x == 0.0 || x == 1.0)
       {
-        num = 0.0;
+        prefactor = 0.0;
       }
       else
       {
         // The prefactor is built from the unswapped a and b. Because of the symmetry, it is the
         // same for the swapped problem.
-        num = Math.Exp(Function.GammaLn(a + b) - Function.GammaLn(a) - Function.GammaLn(b) + a * Math.Log(x) + b * Math.Log(1 - x));
+        prefactor = Math.Exp(Function.GammaLn(a + b) - Function.GammaLn(a) - Function.GammaLn(b) + a * Math.Log(x) + b * Math.Log(1 - x));
       }
       // Uses the symmetry I_x(a,b) = 1 - I_(1-x)(b,a). When x lies at or above (a+1)/(a+b+2), x is
       // replaced by 1-x and a is swapped with b so the continued fraction converges quickly. Every
       // return then undoes this with 1 - result.
-      bool flag = x >= (a + 1.0) / (a + b + 2.0);
+      bool swapped = x >= (a + 1.0) / (a + b + 2.0);
       // 2^-53 serves as the floor for near-zero denominators in the modified Lentz recurrence
       // below and also as the convergence tolerance.
-      double num2 = Math.Pow(2.0, -53.0);
-      if (flag)
+      double epsilon = Math.Pow(2.0, -53.0);
+      if (swapped)
       {
         x = 1.0 - x;
-        double num4 = a;
+        double temp = a;
         a = b;
-        b = num4;
+        b = temp;
       }
-      double num5 = a + b;
-      double num6 = a + 1.0;
-      double num7 = a - 1.0;
-      double num8 = 1.0;
-      double num9 = 1.0 - num5 * x / num6;
-      if (Math.Abs(num9) < num2)
+      double aPlusB = a + b;
+      double aPlusOne = a + 1.0;
+      double aMinusOne = a - 1.0;
+      double c = 1.0;
+      double d = 1.0 - aPlusB * x / aPlusOne;
+      if (Math.Abs(d) < epsilon)
       {
-        num9 = num2;
+        d = epsilon;
       }
-      num9 = 1.0 / num9;
-      double num10 = num9;
+      d = 1.0 / d;
+      double fraction = d;
       // Evaluates at most 140 pairs of even and odd continued-fraction terms. If the factor never
       // comes within 2^-53 of 1, the last estimate is returned.
       for (int i = 1, j = 2; i <= 140; i++, j += 2)
       {
-        double num11 = i * (b - i) * x / ((num7 + j) * (a + j));
-        num9 = 1.0 + num11 * num9;
-        if (Math.Abs(num9) < num2)
+        double term = i * (b - i) * x / ((aMinusOne + j) * (a + j));
+        d = 1.0 + term * d;
+        if (Math.Abs(d) < epsilon)
         {
-          num9 = num2;
+          d = epsilon;
         }
-        num8 = 1.0 + num11 / num8;
-        if (Math.Abs(num8) < num2)
+        c = 1.0 + term / c;
+        if (Math.Abs(c) < epsilon)
         {
-          num8 = num2;
+          c = epsilon;
         }
-        num9 = 1.0 / num9;
-        num10 *= num9 * num8;
-        num11 = -(a + i) * (num5 + i) * x / ((a + j) * (num6 + j));
-        num9 = 1.0 + num11 * num9;
-        if (Math.Abs(num9) < num2)
+        d = 1.0 / d;
+        fraction *= d * c;
+        term = -(a + i) * (aPlusB + i) * x / ((a + j) * (aPlusOne + j));
+        d = 1.0 + term * d;
+        if (Math.Abs(d) < epsilon)
         {
-          num9 = num2;
+          d = epsilon;
         }
-        num8 = 1.0 + num11 / num8;
-        if (Math.Abs(num8) < num2)
+        c = 1.0 + term / c;
+        if (Math.Abs(c) < epsilon)
         {
-          num8 = num2;
+          c = epsilon;
         }
-        num9 = 1.0 / num9;
-        double num12 = num9 * num8;
-        num10 *= num12;
+        d = 1.0 / d;
+        double delta = d * c;
+        fraction *= delta;
         // Converged once the latest multiplicative update differs from 1 by no more than 2^-53.
-        if (Math.Abs(num12 - 1.0) <= num2)
+        if (Math.Abs(delta - 1.0) <= epsilon)
         {
-          if (flag)
+          if (swapped)
           {
-            return 1.0 - num * num10 / a;
+            return 1.0 - prefactor * fraction / a;
           }
-          return num * num10 / a;
+          return prefactor * fraction / a;
         }
       }
-      if (flag)
+      if (swapped)
       {
-        return 1.0 - num * num10 / a;
+        return 1.0 - prefactor * fraction / a;
       }
-      return num * num10 / a;
+      return prefactor * fraction / a;
     }
 
     /// <summary>
@@ -442,21 +442,21 @@ namespace IMPression
     {
       if (z < 0.5)
       {
-        double num = Function.GammaDk[0];
+        double sum = Function.GammaDk[0];
         for (int i = 1; i <= Function.GammaN; i++)
         {
-          num += Function.GammaDk[i] / (i - z);
+          sum += Function.GammaDk[i] / (i - z);
         }
-        return 1.1447298858494002 - Math.Log(Math.Sin(Math.PI * z)) - Math.Log(num) - 0.6207822376352452 - (0.5 - z) * Math.Log((0.5 - z + Function.GammaR) / Math.E);
+        return 1.1447298858494002 - Math.Log(Math.Sin(Math.PI * z)) - Math.Log(sum) - 0.6207822376352452 - (0.5 - z) * Math.Log((0.5 - z + Function.GammaR) / Math.E);
       }
       else
       {
-        double num = Function.GammaDk[0];
+        double sum = Function.GammaDk[0];
         for (int i = 1; i <= Function.GammaN; i++)
         {
-          num += Function.GammaDk[i] / (z + i - 1.0);
+          sum += Function.GammaDk[i] / (z + i - 1.0);
         }
-        return Math.Log(num) + 0.6207822376352452 + (z - 0.5) * Math.Log((z - 0.5 + Function.GammaR) / Math.E);
+        return Math.Log(sum) + 0.6207822376352452 + (z - 0.5) * Math.Log((z - 0.5 + Function.GammaR) / Math.E);
       }
     }
 
@@ -479,55 +479,55 @@ namespace IMPression
       // Log of the prefactor x^a e^-x / Gamma(a). -709.78... is -ln(double.MaxValue). Below it
       // Math.Exp underflows, so the result is settled as 0 or 1 from which side of a the value x
       // lies on.
-      double num = a * Math.Log(x) - x - Function.GammaLn(a);
-      if (num < -709.782712893384)
+      double prefactor = a * Math.Log(x) - x - Function.GammaLn(a);
+      if (prefactor < -709.782712893384)
       {
         return (a < x) ? 0.0 : 1.0;
       }
-      num = Math.Exp(num);
-      double result;
-      double num2 = 1.0 - a;
-      double num3 = x + num2 + 1.0;
-      double num4 = 0.0;
-      double num5 = 1.0;
-      double num6 = x;
-      double num7 = x + 1.0;
-      double num8 = num3 * x;
-      double num9 = num7 / num8;
+      prefactor = Math.Exp(prefactor);
+      double change;
+      double nPlusOneMinusA = 1.0 - a;
+      double partialDenominator = x + nPlusOneMinusA + 1.0;
+      double n = 0.0;
+      double prevNumerator = 1.0;
+      double prevDenominator = x;
+      double numerator = x + 1.0;
+      double denominator = partialDenominator * x;
+      double fraction = numerator / denominator;
       do
       {
-        num4 += 1.0;
-        num2 += 1.0;
-        num3 += 2.0;
-        double num10 = num2 * num4;
-        double num11 = num7 * num3 - num5 * num10;
-        double num12 = num8 * num3 - num6 * num10;
-        if (num12 != 0.0)
+        n += 1.0;
+        nPlusOneMinusA += 1.0;
+        partialDenominator += 2.0;
+        double partialNumerator = nPlusOneMinusA * n;
+        double nextNumerator = numerator * partialDenominator - prevNumerator * partialNumerator;
+        double nextDenominator = denominator * partialDenominator - prevDenominator * partialNumerator;
+        if (nextDenominator != 0.0)
         {
-          double num13 = num11 / num12;
-          result = Math.Abs((num9 - num13) / num13);
-          num9 = num13;
+          double nextFraction = nextNumerator / nextDenominator;
+          change = Math.Abs((fraction - nextFraction) / nextFraction);
+          fraction = nextFraction;
         }
         else
         {
-          result = 1.0;
+          change = 1.0;
         }
-        num5 = num7;
-        num7 = num11;
-        num6 = num8;
-        num8 = num12;
+        prevNumerator = numerator;
+        numerator = nextNumerator;
+        prevDenominator = denominator;
+        denominator = nextDenominator;
         // Continued fraction via convergents. Once a numerator passes 2^52, all four terms are
         // rescaled by 2^-52. The ratio stays the same and the terms no longer overflow.
-        if (Math.Abs(num11) > 4.503599627370496E+15)
+        if (Math.Abs(nextNumerator) > 4.503599627370496E+15)
         {
-          num5 *= 2.220446049250313E-16;
-          num7 *= 2.220446049250313E-16;
-          num6 *= 2.220446049250313E-16;
-          num8 *= 2.220446049250313E-16;
+          prevNumerator *= 2.220446049250313E-16;
+          numerator *= 2.220446049250313E-16;
+          prevDenominator *= 2.220446049250313E-16;
+          denominator *= 2.220446049250313E-16;
         }
       }
-      while (result > 1E-15);
-      return num9 * num;
+      while (change > 1E-15);
+      return fraction * prefactor;
     }
     public static double GammaUpperIncomplete(double a, double x)
     {
@@ -565,8 +565,8 @@ namespace IMPression
         {
           return 0.0;
         }
-        double num = a * Math.Log(x) - x - Function.GammaLn(a);
-        if (num < -709.782712893384)
+        double logPrefactor = a * Math.Log(x) - x - Function.GammaLn(a);
+        if (logPrefactor < -709.782712893384)
         {
           return (a < x) ? 1.0 : 0.0;
         }
@@ -574,61 +574,61 @@ namespace IMPression
         // running sum. The result is prefactor * sum / a.
         if (x <= 1.0 || x <= a)
         {
-          double num2 = a;
-          double num3 = 1.0;
-          double num4 = 1.0;
+          double aPlusN = a;
+          double term = 1.0;
+          double sum = 1.0;
           do
           {
-            num2 += 1.0;
-            num3 = num3 * x / num2;
-            num4 += num3;
+            aPlusN += 1.0;
+            term = term * x / aPlusN;
+            sum += term;
           }
-          while (num3 / num4 > 1E-15);
-          return Math.Exp(num) * num4 / a;
+          while (term / sum > 1E-15);
+          return Math.Exp(logPrefactor) * sum / a;
         }
         // For larger x it evaluates the same continued fraction as GammaUpperRegularized and
         // returns 1 - Q.
-        int num5 = 0;
-        double num6 = 1.0 - a;
-        double num7 = x + num6 + 1.0;
-        double num8 = 1.0;
-        double num9 = x;
-        double num10 = x + 1.0;
-        double num11 = num7 * x;
-        double num12 = num10 / num11;
-        double num13;
+        int n = 0;
+        double nPlusOneMinusA = 1.0 - a;
+        double partialDenominator = x + nPlusOneMinusA + 1.0;
+        double prevNumerator = 1.0;
+        double prevDenominator = x;
+        double numerator = x + 1.0;
+        double denominator = partialDenominator * x;
+        double fraction = numerator / denominator;
+        double change;
         do
         {
-          num5++;
-          num6 += 1.0;
-          num7 += 2.0;
-          double num14 = num6 * num5;
-          double num15 = num10 * num7 - num8 * num14;
-          double num16 = num11 * num7 - num9 * num14;
-          if (num16 != 0.0)
+          n++;
+          nPlusOneMinusA += 1.0;
+          partialDenominator += 2.0;
+          double partialNumerator = nPlusOneMinusA * n;
+          double nextNumerator = numerator * partialDenominator - prevNumerator * partialNumerator;
+          double nextDenominator = denominator * partialDenominator - prevDenominator * partialNumerator;
+          if (nextDenominator != 0.0)
           {
-            double num17 = num15 / num16;
-            num13 = Math.Abs((num12 - num17) / num17);
-            num12 = num17;
+            double nextFraction = nextNumerator / nextDenominator;
+            change = Math.Abs((fraction - nextFraction) / nextFraction);
+            fraction = nextFraction;
           }
           else
           {
-            num13 = 1.0;
+            change = 1.0;
           }
-          num8 = num10;
-          num10 = num15;
-          num9 = num11;
-          num11 = num16;
-          if (Math.Abs(num15) > 4.503599627370496E+15)
+          prevNumerator = numerator;
+          numerator = nextNumerator;
+          prevDenominator = denominator;
+          denominator = nextDenominator;
+          if (Math.Abs(nextNumerator) > 4.503599627370496E+15)
           {
-            num8 *= 2.220446049250313E-16;
-            num10 *= 2.220446049250313E-16;
-            num9 *= 2.220446049250313E-16;
-            num11 *= 2.220446049250313E-16;
+            prevNumerator *= 2.220446049250313E-16;
+            numerator *= 2.220446049250313E-16;
+            prevDenominator *= 2.220446049250313E-16;
+            denominator *= 2.220446049250313E-16;
           }
         }
-        while (num13 > 1E-15);
-        return 1.0 - Math.Exp(num) * num12;
+        while (change > 1E-15);
+        return 1.0 - Math.Exp(logPrefactor) * fraction;
       }
     }
 
