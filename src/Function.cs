@@ -660,163 +660,164 @@ namespace IMPression
       }
       else
       {
-        // From here y0 is the upper-tail target 1 - y0. num3 always holds Q(a,x), not P.
+        // From here y0 is the upper-tail target 1 - y0. From the Newton loop on, tail holds Q(a,x),
+        // not P.
         y0 = 1.0 - y0;
-        // The bracket runs from num (with tail num2) to d (with tail num4). d starts at 2^52,
-        // which means no upper bound has been found yet. The check after the Newton loop depends
-        // on this exact value.
-        double d = 4.503599627370496E+15;
-        double num = 0.0;
-        double num2 = 1.0;
-        double num4 = 0.0;
-        double num5 = 1.0 / (9.0 * a);
+        // The bracket runs from lowerX (with tail lowerTail) to upperX (with tail upperTail).
+        // upperX starts at 2^52, which means no upper bound has been found yet. The check after the
+        // Newton loop depends on this exact value.
+        double upperX = 4.503599627370496E+15;
+        double lowerX = 0.0;
+        double lowerTail = 1.0;
+        double upperTail = 0.0;
+        double step = 1.0 / (9.0 * a);
         // The starting guess is a(1 - 1/(9a) - k*ErfInv(2y0-1)*sqrt(1/(9a)))^3. This is a cube of
         // a normal-quantile term.
-        double num3 = 1.0 - num5 - 1.3859292911256331 * Function.ErfInv(2.0 * y0 - 1.0) * Math.Sqrt(num5);
-        double num6 = a * num3 * num3 * num3;
-        double num7 = Function.GammaLn(a);
+        double tail = 1.0 - step - 1.3859292911256331 * Function.ErfInv(2.0 * y0 - 1.0) * Math.Sqrt(step);
+        double x = a * tail * tail * tail;
+        double logGammaA = Function.GammaLn(a);
         // Makes at most GammaN Newton steps. If an iterate leaves the bracket or the derivative
-        // underflows, num5 is set to 0.0625, which becomes the growth factor and the fallback.
+        // underflows, step is set to 0.0625, which becomes the growth factor and the fallback.
         for (int i = 0; i < Function.GammaN; i++)
         {
-          if (num6 < num || num6 > d)
+          if (x < lowerX || x > upperX)
           {
-            num5 = 0.0625;
+            step = 0.0625;
             break;
           }
-          num3 = 1.0 - Function.GammaLowerRegularized(a, num6);
-          if (num3 < num4 || num3 > num2)
+          tail = 1.0 - Function.GammaLowerRegularized(a, x);
+          if (tail < upperTail || tail > lowerTail)
           {
-            num5 = 0.0625;
+            step = 0.0625;
             break;
           }
-          if (num3 < y0)
+          if (tail < y0)
           {
-            d = num6;
-            num4 = num3;
+            upperX = x;
+            upperTail = tail;
           }
           else
           {
-            num = num6;
-            num2 = num3;
+            lowerX = x;
+            lowerTail = tail;
           }
           // This is the log of the derivative magnitude x^(a-1)e^-x/Gamma(a). The Newton step is
           // (Q - y0) / (-that).
-          num5 = (a - 1.0) * Math.Log(num6) - num6 - num7;
-          if (num5 < -709.782712893384)
+          step = (a - 1.0) * Math.Log(x) - x - logGammaA;
+          if (step < -709.782712893384)
           {
-            num5 = 0.0625;
+            step = 0.0625;
             break;
           }
-          num5 = -Math.Exp(num5);
-          num5 = (num3 - y0) / num5;
-          if (Math.Abs(num5 / num6) < 1E-15)
+          step = -Math.Exp(step);
+          step = (tail - y0) / step;
+          if (Math.Abs(step / x) < 1E-15)
           {
-            return num6;
+            return x;
           }
           // When the target tail is small, a step larger than x/4 is cut to x/10 so the iterate
           // does not jump past zero.
-          if (num5 > num6 / 4.0 && y0 < 0.05)
+          if (step > x / 4.0 && y0 < 0.05)
           {
-            num5 = num6 / 10.0;
+            step = x / 10.0;
           }
-          num6 -= num5;
+          x -= step;
         }
-        // If no point with Q < y0 was found, x is grown geometrically by (1+num5). num5 doubles
+        // If no point with Q < y0 was found, x is grown geometrically by (1+step). step doubles
         // each time until such a point bounds the root from above.
-        if (d == 4.503599627370496E+15)
+        if (upperX == 4.503599627370496E+15)
         {
-          if (num6 <= 0.0)
+          if (x <= 0.0)
           {
-            num6 = 1.0;
+            x = 1.0;
           }
-          while (d == 4.503599627370496E+15)
+          while (upperX == 4.503599627370496E+15)
           {
-            num6 = (1.0 + num5) * num6;
-            num3 = 1.0 - Function.GammaLowerRegularized(a, num6);
-            if (num3 < y0)
+            x = (1.0 + step) * x;
+            tail = 1.0 - Function.GammaLowerRegularized(a, x);
+            if (tail < y0)
             {
-              d = num6;
-              num4 = num3;
+              upperX = x;
+              upperTail = tail;
               break;
             }
-            num5 += num5;
+            step += step;
           }
         }
-        // Runs up to 400 rounds of bisection and interpolation inside [num, d]. num8 counts
-        // consecutive moves of the same end: positive for the lower end and negative for the upper
-        // end.
-        int num8 = 0;
-        num5 = 0.5;
+        // Runs up to 400 rounds of bisection and interpolation inside [lowerX, upperX]. moves
+        // counts consecutive moves of the same end: positive for the lower end and negative for the
+        // upper end.
+        int moves = 0;
+        step = 0.5;
         for (int i = 0; i < 400; i++)
         {
-          num6 = num + num5 * (d - num);
-          num3 = 1.0 - Function.GammaLowerRegularized(a, num6);
-          // Stops when the bracket's relative width (d-num)/(num+d) or the relative residual is
-          // under 5e-15.
-          double num9 = (d - num) / (num + d);
-          if (Math.Abs(num9) < 5.000000000000001E-15)
+          x = lowerX + step * (upperX - lowerX);
+          tail = 1.0 - Function.GammaLowerRegularized(a, x);
+          // Stops when the bracket's relative width (upperX-lowerX)/(lowerX+upperX) or the relative
+          // residual is under 5e-15.
+          double relative = (upperX - lowerX) / (lowerX + upperX);
+          if (Math.Abs(relative) < 5.000000000000001E-15)
           {
-            return num6;
+            return x;
           }
-          num9 = (num3 - y0) / y0;
-          if (Math.Abs(num9) < 5.000000000000001E-15)
+          relative = (tail - y0) / y0;
+          if (Math.Abs(relative) < 5.000000000000001E-15)
           {
-            return num6;
+            return x;
           }
-          if (num6 <= 0.0)
+          if (x <= 0.0)
           {
             return 0.0;
           }
-          if (num3 >= y0)
+          if (tail >= y0)
           {
-            num = num6;
-            num2 = num3;
-            if (num8 < 0)
+            lowerX = x;
+            lowerTail = tail;
+            if (moves < 0)
             {
-              num8 = 0;
-              num5 = 0.5;
+              moves = 0;
+              step = 0.5;
             }
             else
             {
               // After more than one move of the lower end in a row, the next trial point is pushed
-              // toward d. A single move uses linear interpolation of y0 between the bracket's
+              // toward upperX. A single move uses linear interpolation of y0 between the bracket's
               // tails.
-              if (num8 > 1)
+              if (moves > 1)
               {
-                num5 = 0.5 * num5 + 0.5;
+                step = 0.5 * step + 0.5;
               }
               else
               {
-                num5 = (y0 - num4) / (num2 - num4);
+                step = (y0 - upperTail) / (lowerTail - upperTail);
               }
             }
-            num8++;
+            moves++;
           }
           else
           {
-            d = num6;
-            num4 = num3;
-            if (num8 > 0)
+            upperX = x;
+            upperTail = tail;
+            if (moves > 0)
             {
-              num8 = 0;
-              num5 = 0.5;
+              moves = 0;
+              step = 0.5;
             }
             else
             {
-              if (num8 < -1)
+              if (moves < -1)
               {
-                num5 = 0.5 * num5;
+                step = 0.5 * step;
               }
               else
               {
-                num5 = (y0 - num4) / (num2 - num4);
+                step = (y0 - upperTail) / (lowerTail - upperTail);
               }
             }
-            num8--;
+            moves--;
           }
         }
-        return num6;
+        return x;
       }
     }
 
