@@ -845,28 +845,28 @@ namespace IMPression
       {
         return -Constant.EulerGamma - 1.0 / x + 1.6449340668482264 * x;
       }
-      double num = 0.0;
+      double result = 0.0;
       // Uses psi(x) = psi(x+1) - 1/x to raise x to at least 12, where the asymptotic series is
       // accurate. For example, x = 10.5 adds -1/10.5 - 1/11.5 and ends at 12.5.
       while (x < 12.0)
       {
-        num -= 1.0 / x;
+        result -= 1.0 / x;
         x += 1.0;
       }
       if (x >= 12.0)
       {
-        double num2 = 1.0 / x;
-        num += Math.Log(x) - 0.5 * num2;
-        num2 *= num2;
+        double inverse = 1.0 / x;
+        result += Math.Log(x) - 0.5 * inverse;
+        inverse *= inverse;
         // Asymptotic tail ln x - 1/(2x) - sum of B_2k/(2k x^2k), with coefficients 1/12, 1/120,
         // 1/252, 1/240, 1/132.
-        num -= num2 * (0.08333333333333333 - num2 * (0.008333333333333333 - num2 * (0.003968253968253968 - num2 * (0.004166666666666667 - num2 * 0.007575757575757576))));
+        result -= inverse * (0.08333333333333333 - inverse * (0.008333333333333333 - inverse * (0.003968253968253968 - inverse * (0.004166666666666667 - inverse * 0.007575757575757576))));
       }
-      return num;
+      return result;
     }
     /// <summary>
     /// Inverts DiGamma by a walk that starts from e^p. Steps halve from 1 down to 1e-15 and follow
-    /// the sign of p - psi(num). The total possible movement is just under 2, so the answer must
+    /// the sign of p - psi(x). The total possible movement is just under 2, so the answer must
     /// lie within that distance of e^p.
     /// </summary>
     public static double DiGammaInv(double p)
@@ -883,12 +883,12 @@ namespace IMPression
       {
         return double.PositiveInfinity;
       }
-      double num = Math.Exp(p);
-      for (double num2 = 1.0; num2 > 1E-15; num2 /= 2.0)
+      double x = Math.Exp(p);
+      for (double step = 1.0; step > 1E-15; step /= 2.0)
       {
-        num += num2 * Math.Sign(p - Function.DiGamma(num));
+        x += step * Math.Sign(p - Function.DiGamma(x));
       }
-      return num;
+      return x;
     }
 
     public static double Erf(double x)
@@ -950,22 +950,22 @@ namespace IMPression
       {
         return double.NegativeInfinity;
       }
-      double num;
-      double num2;
-      double num3;
+      double p;
+      double q;
+      double s;
       if (z < 0.0)
       {
-        num = -z;
-        num2 = 1.0 - num;
-        num3 = -1.0;
+        p = -z;
+        q = 1.0 - p;
+        s = -1.0;
       }
       else
       {
-        num = z;
-        num2 = 1.0 - z;
-        num3 = 1.0;
+        p = z;
+        q = 1.0 - z;
+        s = 1.0;
       }
-      return Function.ErfInvImpl(num, num2, num3);
+      return Function.ErfInvImpl(p, q, s);
     }
 
     /// <summary>
@@ -1388,8 +1388,8 @@ namespace IMPression
                     0.0008862163904564247
                 };
         double r2 = p * (p + 10.0);
-        double num3 = Function.Polynomial(p, y) / Function.Polynomial(p, r);
-        result = r2 * 0.08913147449493408 + r2 * num3;
+        double rational = Function.Polynomial(p, y) / Function.Polynomial(p, r);
+        result = r2 * 0.08913147449493408 + r2 * rational;
       }
       else
       {
@@ -1422,16 +1422,16 @@ namespace IMPression
                         1.7211476576120028
                     };
           double r2 = Math.Sqrt(-2.0 * Math.Log(q));
-          double num4 = q - 0.25;
-          double num3 = Function.Polynomial(num4, y) / Function.Polynomial(num4, r);
-          result = r2 / (2.249481201171875 + num3);
+          double shifted = q - 0.25;
+          double rational = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
+          result = r2 / (2.249481201171875 + rational);
         }
         else
         {
           // Deep tail: with t = sqrt(-ln q), each band of t has its own fit t*(c + R(t - band
           // start)).
-          double num5 = Math.Sqrt(-Math.Log(q));
-          if (num5 < 3.0)
+          double t = Math.Sqrt(-Math.Log(q));
+          if (t < 3.0)
           {
             double[] y = new double[]
                         {
@@ -1458,11 +1458,11 @@ namespace IMPression
                             0.15226433829533179,
                             0.011059242293464892
                         };
-            double shifted = num5 - 1.125;
-            double num3 = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
-            result = 0.807220458984375 * num5 + num3 * num5;
+            double shifted = t - 1.125;
+            double rational = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
+            result = 0.807220458984375 * t + rational * t;
           }
-          else if (num5 < 6.0)
+          else if (t < 6.0)
           {
             double[] y = new double[]
                         {
@@ -1486,11 +1486,11 @@ namespace IMPression
                             0.00263861676657016,
                             7.646752923027944e-05
                         };
-            double shifted = num5 - 3.0;
-            double num3 = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
-            result = 0.9399557113647461 * num5 + num3 * num5;
+            double shifted = t - 3.0;
+            double rational = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
+            result = 0.9399557113647461 * t + rational * t;
           }
-          else if (num5 < 18.0)
+          else if (t < 18.0)
           {
             double[] y = new double[]
                         {
@@ -1514,11 +1514,11 @@ namespace IMPression
                             2.7533547476472603e-05,
                             2.82243172016108e-07
                         };
-            double shifted = num5 - 6.0;
-            double num3 = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
-            result = 0.9836282730102539 * num5 + num3 * num5;
+            double shifted = t - 6.0;
+            double rational = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
+            result = 0.9836282730102539 * t + rational * t;
           }
-          else if (num5 < 44.0)
+          else if (t < 44.0)
           {
             double[] y = new double[]
                         {
@@ -1541,9 +1541,9 @@ namespace IMPression
                             1.4443775662814415e-07,
                             5.097612765997785e-10
                         };
-            double shifted = num5 - 18.0;
-            double num3 = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
-            result = 0.9971456527709961 * num5 + num3 * num5;
+            double shifted = t - 18.0;
+            double rational = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
+            result = 0.9971456527709961 * t + rational * t;
           }
           else
           {
@@ -1568,9 +1568,9 @@ namespace IMPression
                             1.6180929088790448e-09,
                             2.315586083102596e-12
                         };
-            double shifted = num5 - 44.0;
-            double num3 = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
-            result = 0.9994134902954102 * num5 + num3 * num5;
+            double shifted = t - 44.0;
+            double rational = Function.Polynomial(shifted, y) / Function.Polynomial(shifted, r);
+            result = 0.9994134902954102 * t + rational * t;
           }
         }
       }
@@ -1584,14 +1584,14 @@ namespace IMPression
     /// </summary>
     public static double Polynomial(params double[] args)
     {
-      double num = args[0];
+      double z = args[0];
       var coefficients = args.ToList();
       coefficients.RemoveAt(0);
       double[] array = coefficients.ToArray();
       double result = array[array.Length - 1];
       for (int i = array.Length - 2; i >= 0; i--)
       {
-        result *= num;
+        result *= z;
         result += array[i];
       }
       return result;
