@@ -1039,11 +1039,11 @@ namespace IMPression
         // For 0.5 <= z < 110 the code computes erfc(z) = e^-(z^2)/z * (coefP + R(z - shift)).
         // Flipping invert makes the final step return 1 - erfc when erf was asked for.
         invert = !invert;
-        double num;
+        double rational;
         double coefP;
         if (z < 0.75)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.03617903907182625,
                         0.2922518834448827,
@@ -1061,12 +1061,12 @@ namespace IMPression
                         0.12481047693294975,
                         0.011372417654635328 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 0.5, num1) / Function.Polynomial(z - 0.5, denom));
+          rational = (Function.Polynomial(z - 0.5, num) / Function.Polynomial(z - 0.5, denom));
           coefP = 0.3440242111682892;
         }
         else if (z < 1.25)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.03978768926111369,
                         0.1531652124678783,
@@ -1086,12 +1086,12 @@ namespace IMPression
                         0.031956931689991336,
                         0.0021336316089578537 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 0.75, num1) / Function.Polynomial(z - 0.75, denom));
+          rational = (Function.Polynomial(z - 0.75, num) / Function.Polynomial(z - 0.75, denom));
           coefP = 0.4199909269809723;
         }
         else if (z < 2.25)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.030083856055794972,
                         0.05385788298444545,
@@ -1112,12 +1112,12 @@ namespace IMPression
                         0.0010471244001993736,
                         -1.0664038182035734e-08 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 1.25, num1) / Function.Polynomial(z - 1.25, denom));
+          rational = (Function.Polynomial(z - 1.25, num) / Function.Polynomial(z - 1.25, denom));
           coefP = 0.48986250162124634;
         }
         else if (z < 3.5)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.011790757013722784,
                         0.01426213209053881,
@@ -1137,12 +1137,12 @@ namespace IMPression
                         0.007710602624917683,
                         0.0003714211015310693 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 2.25, num1) / Function.Polynomial(z - 2.25, denom));
+          rational = (Function.Polynomial(z - 2.25, num) / Function.Polynomial(z - 2.25, denom));
           coefP = 0.5317370891571045;
         }
         else if (z < 5.25)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.005469547955387293,
                         0.004041902787317071,
@@ -1163,12 +1163,12 @@ namespace IMPression
                         8.918118172513365e-05,
                         -4.655288362833827e-12 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 3.5, num1) / Function.Polynomial(z - 3.5, denom));
+          rational = (Function.Polynomial(z - 3.5, num) / Function.Polynomial(z - 3.5, denom));
           coefP = 0.5489973425865173;
         }
         else if (z < 8.0)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.0027072253590577837,
                         0.00131875634250294,
@@ -1187,12 +1187,12 @@ namespace IMPression
                         0.00013157189788859692,
                         4.048153596757641e-12 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 5.25, num1) / Function.Polynomial(z - 5.25, denom));
+          rational = (Function.Polynomial(z - 5.25, num) / Function.Polynomial(z - 5.25, denom));
           coefP = 0.5571740865707397;
         }
         else if (z < 11.5)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.001099467206917422,
                         0.00040642544275042267,
@@ -1210,12 +1210,12 @@ namespace IMPression
                         0.0010002392131023491,
                         2.4254837521587224e-05 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 8, num1) / Function.Polynomial(z - 8, denom));
+          rational = (Function.Polynomial(z - 8, num) / Function.Polynomial(z - 8, denom));
           coefP = 0.5609807968139648;
         }
         else if (z < 17.0)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.0005690799360109496,
                         0.00016949854037376225,
@@ -1232,12 +1232,12 @@ namespace IMPression
                         5.356333053371529e-05,
                         -1.1749094440545958e-13 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 11.5, num1) / Function.Polynomial(z - 11.5, denom));
+          rational = (Function.Polynomial(z - 11.5, num) / Function.Polynomial(z - 11.5, denom));
           coefP = 0.5626493692398071;
         }
         else if (z < 24.0)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.00024131359948399134,
                         5.742249752025015e-05,
@@ -1253,12 +1253,12 @@ namespace IMPression
                         0.0007971856475643983,
                         1.1701928167017232e-05 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 17, num1) / Function.Polynomial(z - 17, denom));
+          rational = (Function.Polynomial(z - 17, num) / Function.Polynomial(z - 17, denom));
           coefP = 0.5634598135948181;
         }
         else if (z < 38.0)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -0.00014667469927776036,
                         1.6266655211228053e-05,
@@ -1274,12 +1274,12 @@ namespace IMPression
                         0.0002865930263738684,
                         2.9840157084090034e-06 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 24, num1) / Function.Polynomial(z - 24, denom));
+          rational = (Function.Polynomial(z - 24, num) / Function.Polynomial(z - 24, denom));
           coefP = 0.5638477802276611;
         }
         else if (z < 60.0)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -5.839057976297718e-05,
                         4.125103251054962e-06,
@@ -1295,12 +1295,12 @@ namespace IMPression
                         7.263387546445238e-05,
                         4.778184710473988e-07 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 38, num1) / Function.Polynomial(z - 38, denom));
+          rational = (Function.Polynomial(z - 38, num) / Function.Polynomial(z - 38, denom));
           coefP = 0.5640528202056885;
         }
         else if (z < 85.0)
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -1.9645779760922958e-05,
                         1.572438876668007e-06,
@@ -1315,12 +1315,12 @@ namespace IMPression
                         5.410117232266303e-06,
                         5.350938458036424e-16 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 60, num1) / Function.Polynomial(z - 60, denom));
+          rational = (Function.Polynomial(z - 60, num) / Function.Polynomial(z - 60, denom));
           coefP = 0.5641309022903442;
         }
         else
         {
-          double[] num1 = new double[]
+          double[] num = new double[]
                     {
                         -7.892247039787227e-06,
                         6.22088451660987e-07,
@@ -1334,11 +1334,11 @@ namespace IMPression
                         0.0004679195359746253,
                         1.9384703927584565e-06 // Denominator coefficients, includes leading 1 so that indexing is the same for both
                     };
-          num = (Function.Polynomial(z - 85, num1) / Function.Polynomial(z - 85, denom));
+          rational = (Function.Polynomial(z - 85, num) / Function.Polynomial(z - 85, denom));
           coefP = 0.5641584396362305;
         }
         double exp1 = Math.Exp(-z * z) / z;
-        result = exp1 * coefP + exp1 * num;
+        result = exp1 * coefP + exp1 * rational;
       }
       else
       {
