@@ -103,7 +103,7 @@ namespace IMPression
     /// </summary>
     public override int Length
     {
-      get { return m_endindex - m_startIndex + 1; }
+      get { return m_endIndex - m_startIndex + 1; }
     }
 
     public static double Sec(double a) { return 1 / Math.Cos(a); }
@@ -1805,7 +1805,7 @@ namespace IMPression
             };
 
     private int m_startIndex;
-    private int m_endindex;
+    private int m_endIndex;
     private List<Term> m_terms;
 
     #endregion
@@ -1978,16 +1978,16 @@ namespace IMPression
       // skip the '('
       int end = start;
       // Finds the ')' that matches the '(' at end. A value before end means no match was found.
-      int openingParen = Term.FindMatchingEnd('(', src, end);
+      int closingParen = Term.FindMatchingEnd('(', src, end);
 
-      if (openingParen < end)
+      if (closingParen < end)
         throw new ParseException(src, m_startIndex, "Pas de parenthèse fermante correspondante trouvée");
 
       // mark the end
-      m_endindex = openingParen;
+      m_endIndex = closingParen;
 
       // get the arguments and parse them
-      string allterms = src.Substring(end + 1, openingParen - end - 1);
+      string allterms = src.Substring(end + 1, closingParen - end - 1);
       // Each argument becomes its own Term, parsed against root, with this call as its parent.
       var terms = GetTerms(allterms);
       m_terms = new List<Term>();
